@@ -4,15 +4,10 @@ using System.IO;
 using TaskFramework.Core;
 using TaskFramework.Constants;
 using Windows.Data.Json;
-using Windows.Web.Http;
-using Windows.Security.Cryptography;
-using Windows.Security.Cryptography.Core;
 using System.Text;
-using Foundation;
 
 using BinaryDataManager.Constants;
 using BinaryDataManager.Exception;
-using BinaryDataManager.Http;
 using BinaryDataManager.Misc;
 using BinaryDataManager.Util;
 using CollectionUtility;
@@ -40,7 +35,7 @@ namespace BinaryDataManager.BinaryTask
 
         public override void Stop()
         {
-            State = TaskState.STOP;
+            State = TaskState.Cancelled;
         }
 
         // unpack the inputContext
@@ -119,7 +114,7 @@ namespace BinaryDataManager.BinaryTask
 
         private void downloadChunk()
         {
-            // Checked before every chunk, so a STOP, SUSPEND or INTR set between chunks ends the
+            // Checked before every chunk, so a Cancelled, Paused or Errored state set between chunks ends the
             // loop without sending another request.
             if (isTaskInterrupted())
             {
@@ -143,7 +138,7 @@ namespace BinaryDataManager.BinaryTask
 
         private bool isTaskInterrupted()
         {
-            return State == TaskState.INTR || State == TaskState.STOP || State == TaskState.SUSPEND;
+            return State == TaskState.Errored || State == TaskState.Cancelled || State == TaskState.Paused;
         }
 
         // Binary Download URL builder
@@ -317,7 +312,7 @@ namespace BinaryDataManager.BinaryTask
                         TaskContextUpdated();
                         BinaryLogger.getSharedInstance.LogDebug("[NetworkTask - onHttpResponse] - File Download Complete with status code "
                             + statusCode + "!!");
-                        State = TaskState.COMPLETED;
+                        State = TaskState.Ended;
                     }
                     httpClient.Dispose();
                     break;
@@ -366,7 +361,7 @@ namespace BinaryDataManager.BinaryTask
                     }
                     BinaryLogger.getSharedInstance.LogInfo("[NetworkTask - onHttpResponse] File Download Complete..");
                     // set state to completed to receive call from state machine                        
-                    State = TaskState.COMPLETED;
+                    State = TaskState.Ended;
                     break;
                 // Status 0 means no HTTP response was received, so the reason phrase is the only
                 // detail reported.

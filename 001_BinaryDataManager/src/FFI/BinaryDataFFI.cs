@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using Framework;
 using BinaryDataManager.Manager;
 using BinaryDataManager.Misc;
-using BinaryDataManager.Handlers;
 
 namespace BinaryDataManager.FFI
 {
+    // Inside BinaryDataManager, Exception names the namespace; the catches below mean the system type.
+    using Exception = System.Exception;
+
    /// <summary>
    /// Static entry points the script layer calls. Each method passes its arguments to the shared
    /// manager and turns the manager's callback into one table argument for the script's success or

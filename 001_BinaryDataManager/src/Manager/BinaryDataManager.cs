@@ -100,7 +100,7 @@ namespace BinaryDataManager.Manager
 
             foreach (var inProgressTask in inProgressQueue)
             {
-                // Unsubscribing before Stop means no Stopped event from this task reaches
+                // Unsubscribing before Stop means no Cancelled event from this task reaches
                 // TaskEventReceived. Clearing state therefore never runs handleStopEvent or a
                 // cancel callback for these tasks.
                 inProgressTask.UnsubscribeForTaskUpdates(this);
@@ -157,7 +157,7 @@ namespace BinaryDataManager.Manager
                 {
                     BinaryLogger.getSharedInstance.LogDebug("Task for blobId " + blobId + " already exists..");
                     tasks.TryGetValue(blobId, out task);
-                    if (task.State == TaskState.InProgress)
+                    if (task.State == TaskState.Started)
                     {
                         BinaryLogger.getSharedInstance.LogError("[BinaryDataManager createTask] Task State is " + task.State + " Returning!! for blobId " + blobId);
                         throw new BinaryDataException(BinaryErrorConstants.CODE_TASK_ALREADY_STARTED_EXCEPTION,
@@ -447,9 +447,9 @@ namespace BinaryDataManager.Manager
 
         private bool canTaskBeStarted(DownloadTask task)
         {
-            // EndedSuccessfully, InProgress and Stopped are not in this list. A finished or
+            // Ended, Started and Cancelled are not in this list. A finished or
             // running task is rejected with "already started".
-            return task.State == TaskState.Created || task.State == TaskState.Paused || task.State == TaskState.EndedWithFailure;
+            return task.State == TaskState.NotStarted || task.State == TaskState.Paused || task.State == TaskState.Errored;
         }
 
         public void pauseDownload(string blobId, BinaryDataHandler.onDownloadPaused pauseDownloadHandler)
@@ -482,7 +482,7 @@ namespace BinaryDataManager.Manager
 
                 // Only a running task can be paused. A scheduled task that has not started yet
                 // gets an invalid-state error.
-                if (task.State == TaskState.InProgress)
+                if (task.State == TaskState.Started)
                 {
                     // The pause handler must be stored before Pause is called. handlePauseEvent
                     // reads it with the indexer, which throws if the entry is missing.
@@ -527,19 +527,19 @@ namespace BinaryDataManager.Manager
                 }
 
                 // The cancel handler is registered before Stop is called, so handleStopEvent can
-                // find it when the Stopped event arrives.
+                // find it when the Cancelled event arrives.
                 DictionaryUtil.AddOrUpdateDictionary(downloadCancelHandlers, blobId, donwloadCancelHandler);
-                if (task.State == TaskState.Created)
+                if (task.State == TaskState.NotStarted)
                 {
-                    // A task still in the Created state has never started, so no Stopped event
+                    // A task still in the NotStarted state has never started, so no Cancelled event
                     // will come. It is simply unscheduled and unsubscribed, and its stored cancel
                     // handler is never called here.
                     scheduledQueue.Remove(task);
                     task.UnsubscribeForTaskUpdates(this);
                 }
-                else if (task.State == TaskState.InProgress)
+                else if (task.State == TaskState.Started)
                 {
-                    // A task that is still running reports back through a Stopped event, and
+                    // A task that is still running reports back through a Cancelled event, and
                     // handleStopEvent finishes the job there.
                     task.Stop();
                     inProgressQueue.Remove(task);
@@ -553,7 +553,7 @@ namespace BinaryDataManager.Manager
                     donwloadCancelHandler(blobId, false, errorContext);
                 }
                 // On failure the handler has already been told, so the stored entry is dropped to
-                // keep a later Stopped event from calling it a second time.
+                // keep a later Cancelled event from calling it a second time.
                 downloadCancelHandlers.Remove(blobId);
             }
 
@@ -579,7 +579,7 @@ namespace BinaryDataManager.Manager
             {
                 // A paused or stopped task is returned from here without being moved. It stays
                 // where it is and is not counted against the parallel limit.
-                if(task.State == TaskState.Paused || task.State == TaskState.Stopped)
+                if(task.State == TaskState.Paused || task.State == TaskState.Cancelled)
                 {
                     BinaryLogger.getSharedInstance.LogDebug("Task is paused. Move aside..");
                     return;
@@ -607,9 +607,9 @@ namespace BinaryDataManager.Manager
             {
                 BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager taskEventReceived] End state received from task.." + task + " state " + Event.CurrentTaskState);
                 moveTaskToFinishedQueue(task);
-                // Any ended state other than EndedSuccessfully, which means EndedWithFailure, is
+                // Any end state other than Ended, which means Errored, is
                 // saved as a failed download.
-                bool isTaskSuccessful = Event.CurrentTaskState == TaskState.EndedSuccessfully ? true : false;
+                bool isTaskSuccessful = Event.CurrentTaskState == TaskState.Ended ? true : false;
                 postProcess(task, isTaskSuccessful);
                 startNextDownloadTask();
             }
@@ -617,7 +617,7 @@ namespace BinaryDataManager.Manager
             {
                 handlePauseEvent(task);
             }
-            else if (Event.CurrentTaskState == TaskState.Stopped)
+            else if (Event.CurrentTaskState == TaskState.Cancelled)
             {
                 handleStopEvent(task);
             }
@@ -625,8 +625,8 @@ namespace BinaryDataManager.Manager
 
         private bool isTaskCompleted(TaskEvent Event)
         {
-            return Event.CurrentTaskState == TaskState.EndedSuccessfully ||
-                    Event.CurrentTaskState == TaskState.EndedWithFailure;
+            return Event.CurrentTaskState == TaskState.Ended ||
+                    Event.CurrentTaskState == TaskState.Errored;
         }
 
         private void startNextDownloadTask()

@@ -1,0 +1,65 @@
+using System.IO;
+using BinaryDataManager.Constants;
+using BinaryDataManager.FFI;
+using Xunit;
+
+namespace Tests
+{
+    public class FfiTests : FfiTest
+    {
+        [Fact]
+        public void CreateTaskStoresTheBlobAndTheRecordsReference()
+        {
+            Sql("INSERT INTO photos (id, name) VALUES (1, 'first')");
+            string blobId = Create(1);
+
+            Assert.Equal(1L, Sql("SELECT blobref_image FROM photos WHERE id = 1"));
+            Assert.Equal(BinaryConstants.DOWNLOAD_NOT_STARTED, BlobState(blobId));
+            Assert.Equal("photos/image", Sql("SELECT tableName || '/' || columnName FROM konysyncBLOBSTOREMANAGER WHERE id = " + blobId));
+            Assert.Equal(blobId, Create(1));
+
+            var missing = new Outcome();
+            BinaryDataFFI.CreateTask(Database, "photos", "image", Keys(2), Table(), missing.Success, missing.Error);
+            Assert.Equal(BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, missing.Failed()["errorCode"]);
+        }
+
+        [Fact]
+        public void FilePathIsAnErrorWhileNothingIsDownloaded()
+        {
+            Sql("INSERT INTO photos (id, name) VALUES (1, 'first'), (2, 'second')");
+            Create(2);
+            foreach (var (id, code) in new[] { (1, BinaryErrorConstants.CODE_INVALID_STATE_FOR_BINARY_OPERATION),
+                (2, BinaryErrorConstants.CODE_INVALID_STATE_FOR_BINARY_OPERATION), (3, BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST) })
+            {
+                var path = new Outcome();
+                BinaryDataFFI.getBinaryDataFilePath(Database, "photos", "image", Keys(id), path.Success, path.Error);
+                Assert.Equal(code, path.Failed()["errorCode"]);
+            }
+        }
+
+        [Fact]
+        public void DeleteBinaryObjectMarksTheBlobForDeleteAndRemovesItsFileWhenAsked()
+        {
+            Sql("INSERT INTO photos (id, name) VALUES (1, 'first'), (2, 'second')");
+            string blobId = Create(1);
+            string file = Path.GetTempFileName();
+            Sql($"UPDATE konysyncBLOBSTOREMANAGER SET localPath = '{file}' WHERE id = {blobId}");
+
+            var deleted = new Outcome();
+            BinaryDataFFI.DeleteBinaryObject(Database, "photos", "image", Keys(1), Table(("shouldDeleteBeforeSyncSession", "true")), deleted.Success, deleted.Error);
+            var response = deleted.Succeeded();
+            Assert.Equal(blobId, response["BlobID"]);
+            Assert.Equal("True", response["IsFileDeleted"]);
+            Assert.False(File.Exists(file));
+            Assert.Equal(BinaryConstants.DELETE_ACCEPTED, BlobState(blobId));
+
+            var unreferenced = new Outcome();
+            BinaryDataFFI.DeleteBinaryObject(Database, "photos", "image", Keys(2), Table(), unreferenced.Success, unreferenced.Error);
+            Assert.Equal(BinaryConstants.DELETE_ACCEPTED, BlobState((string)unreferenced.Succeeded()["BlobID"]));
+
+            var missing = new Outcome();
+            BinaryDataFFI.DeleteBinaryObject(Database, "photos", "image", Keys(3), Table(), missing.Success, missing.Error);
+            Assert.Equal(BinaryErrorConstants.CODE_SQLITE_EXECUTE_FAILED, missing.Failed()["errorCode"]);
+        }
+    }
+}

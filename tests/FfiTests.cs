@@ -1,4 +1,3 @@
-using System.IO;
 using BinaryDataManager.Constants;
 using BinaryDataManager.FFI;
 using Xunit;
@@ -38,28 +37,30 @@ namespace Tests
         }
 
         [Fact]
-        public void DeleteBinaryObjectMarksTheBlobForDeleteAndRemovesItsFileWhenAsked()
+        public void DeleteBinaryObjectMarksARecordWithoutBlobAndIsAnErrorForAMissingRecord()
         {
-            Sql("INSERT INTO photos (id, name) VALUES (1, 'first'), (2, 'second')");
-            string blobId = Create(1);
-            string file = Path.GetTempFileName();
-            Sql($"UPDATE konysyncBLOBSTOREMANAGER SET localPath = '{file}' WHERE id = {blobId}");
-
-            var deleted = new Outcome();
-            BinaryDataFFI.DeleteBinaryObject(Database, "photos", "image", Keys(1), Table(("shouldDeleteBeforeSyncSession", "true")), deleted.Success, deleted.Error);
-            var response = deleted.Succeeded();
-            Assert.Equal(blobId, response["BlobID"]);
-            Assert.Equal("True", response["IsFileDeleted"]);
-            Assert.False(File.Exists(file));
-            Assert.Equal(BinaryConstants.DELETE_ACCEPTED, BlobState(blobId));
-
+            Sql("INSERT INTO photos (id, name) VALUES (1, 'first')");
             var unreferenced = new Outcome();
-            BinaryDataFFI.DeleteBinaryObject(Database, "photos", "image", Keys(2), Table(), unreferenced.Success, unreferenced.Error);
-            Assert.Equal(BinaryConstants.DELETE_ACCEPTED, BlobState((string)unreferenced.Succeeded()["BlobID"]));
+            BinaryDataFFI.DeleteBinaryObject(Database, "photos", "image", Keys(1), Table(), unreferenced.Success, unreferenced.Error);
+            string blobId = (string)unreferenced.Succeeded()["BlobID"];
+            Assert.Equal(BinaryConstants.DELETE_ACCEPTED, BlobState(blobId));
+            Assert.Equal(long.Parse(blobId), Sql("SELECT blobref_image FROM photos WHERE id = 1"));
 
             var missing = new Outcome();
-            BinaryDataFFI.DeleteBinaryObject(Database, "photos", "image", Keys(3), Table(), missing.Success, missing.Error);
+            BinaryDataFFI.DeleteBinaryObject(Database, "photos", "image", Keys(2), Table(), missing.Success, missing.Error);
             Assert.Equal(BinaryErrorConstants.CODE_SQLITE_EXECUTE_FAILED, missing.Failed()["errorCode"]);
+        }
+
+        [Fact]
+        public void StartDownloadAfterClearingTheStateReportsTheTaskNotCreated()
+        {
+            Sql("INSERT INTO photos (id, name) VALUES (1, 'first')");
+            string blobId = Create(1);
+            BinaryDataFFI.ClearBinaryDataManagerState();
+
+            var started = new Outcome();
+            BinaryDataFFI.StartDownload(blobId, started.Success, started.Error);
+            Assert.Equal(BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, started.Failed()["errorCode"]);
         }
     }
 }

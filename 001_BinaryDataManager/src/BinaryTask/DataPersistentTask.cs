@@ -73,9 +73,8 @@ namespace BinaryDataManager.BinaryTask
             {
                 while (true)
                 {
-                    // Blocks until a chunk arrives; after the queue is disposed on cancellation,
-                    // Take throws ObjectDisposedException, which the AggregateException catch does
-                    // not match.
+                    // Blocks until a chunk arrives; pause, end, error and cancellation all queue
+                    // an end marker.
                     var chunk = queue.Take();
                     if (!isInputAvailable(chunk))
                     {
@@ -186,17 +185,17 @@ namespace BinaryDataManager.BinaryTask
                         queue.Add(getEmptyChunk());
                             break;
                         case TaskFramework.Constants.TaskState.Cancelled:
-                        // Cancellation disposes the queue instead of queuing a marker, so the
-                        // writer does not drain the chunks still queued.
-                        queue.Dispose();
+                        // Cancellation marks this task Cancelled first, then queues an end marker,
+                        // so the writer drains what is queued and then clears the file.
                             State = TaskFramework.Constants.TaskState.Cancelled;
+                        queue.Add(getEmptyChunk());
                             break;
                         case TaskFramework.Constants.TaskState.Errored:
-                        queue.Add(getEmptyChunk());
                             var netWorkErrorContext = new System.Collections.Generic.Dictionary<string,object>(taskEvent.ErrorContext);
                             // Copies the network error so this task's own error context carries
-                            // the failure.
+                            // the failure, before the end marker lets the writer end this task.
                             errorContext = netWorkErrorContext;
+                        queue.Add(getEmptyChunk());
                             break;
                         default:
                             break;

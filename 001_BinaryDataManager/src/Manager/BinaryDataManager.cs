@@ -596,6 +596,8 @@ namespace BinaryDataManager.Manager
             }
         }
 
+        // Downloads report from their own threads, so one event is handled at a time.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void TaskEventReceived(TaskEvent Event)
         {
 

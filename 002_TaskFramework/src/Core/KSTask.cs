@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace TaskFramework.Core
 {
@@ -21,6 +22,7 @@ namespace TaskFramework.Core
         private readonly object stateLock = new object();
         private KSTask parentTask;
         private TaskState state = TaskState.NotStarted;
+        private Task execution = Task.CompletedTask;
 
         protected Dictionary<string, object> outputContext;
         protected Dictionary<string, object> errorContext;
@@ -156,12 +158,13 @@ namespace TaskFramework.Core
 
         /// <summary>
         /// Called by the TaskQueueManager once the task holds one of its slots; the work runs on a
-        /// thread-pool thread so the queue's locks are not held while it runs.
+        /// thread-pool thread so the queue's locks are not held while it runs. A task started again
+        /// while its last run is still returning runs once that one has returned.
         /// </summary>
         internal void StartTaskExecution()
         {
             State = TaskState.Started;
-            System.Threading.Tasks.Task.Run(() =>
+            execution = execution.ContinueWith(lastRun =>
             {
                 try
                 {
@@ -171,7 +174,7 @@ namespace TaskFramework.Core
                 {
                     RaiseError(e);
                 }
-            });
+            }, TaskScheduler.Default);
         }
 
         /// <summary>

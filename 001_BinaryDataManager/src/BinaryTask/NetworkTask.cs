@@ -114,8 +114,8 @@ namespace BinaryDataManager.BinaryTask
 
         private void downloadChunk()
         {
-            // Checked before every chunk, so a Cancelled, Paused or Errored state set between chunks ends the
-            // loop without sending another request.
+            // Checked before every chunk, so a Cancelled, Paused or Errored state set between
+            // chunks ends the loop without sending another request.
             if (isTaskInterrupted())
             {
                 BinaryLogger.getSharedInstance.LogWarning("[NetworkTask downloadChunk] State is " + State

@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using BinaryDataManager.Constants;
 using BinaryDataManager.FFI;
+using Framework;
 using SyncServer;
 using Xunit;
 
@@ -39,6 +43,47 @@ namespace Tests
             return started;
         }
 
+        private static Outcome Pause(string blobId)
+        {
+            var paused = new Outcome();
+            BinaryDataFFI.PauseDownload(blobId, paused.Success, paused.Error);
+            return paused;
+        }
+
+        private static Outcome Cancel(string blobId)
+        {
+            var cancelled = new Outcome();
+            BinaryDataFFI.CancelDownload(blobId, cancelled.Success, cancelled.Error);
+            return cancelled;
+        }
+
+        /// <summary>A script callback that makes a call of its own.</summary>
+        sealed class Then : IJSFunction
+        {
+            private readonly Action call;
+            public Then(Action call) { this.call = call; }
+            public void doExecuteClosure(object[] args) => call();
+        }
+
+        /// <summary>A server that answers every request with status 200, the content type and the body.</summary>
+        private static HttpListener Answer(out string url, string contentType, string body)
+        {
+            url = "http://127.0.0.1:" + BinaryEndpoint.FreePort() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    using HttpListenerResponse response = (await listener.GetContextAsync()).Response;
+                    response.ContentType = contentType;
+                    response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
+                }
+            });
+            return listener;
+        }
+
         [Fact]
         public void ChunkedDownloadWritesTheServedBytesAndMakesTheFileAvailable()
         {
@@ -52,6 +97,12 @@ namespace Tests
             var path = new Outcome();
             BinaryDataFFI.getBinaryDataFilePath(Database, "photos", "image", Keys(1), path.Success, path.Error);
             Assert.Equal(filePath, path.Succeeded()["FilePath"]);
+
+            // A blob that the host sets back to not downloaded is created and downloaded again.
+            File.Delete(filePath);
+            Sql("UPDATE konysyncBLOBSTOREMANAGER SET state = " + BinaryConstants.DOWNLOAD_NOT_STARTED);
+            Assert.Equal(blobId, Create(1, server.Url, 1000));
+            Assert.Equal(data, File.ReadAllBytes((string)Start(blobId).Succeeded()["FilePath"]));
         }
 
         [Fact]
@@ -61,14 +112,50 @@ namespace Tests
             string blobId = Create(1, server.Url, 1000);
             Start(blobId);
 
-            var paused = new Outcome();
-            BinaryDataFFI.PauseDownload(blobId, paused.Success, paused.Error);
-            Assert.Equal(blobId, paused.Succeeded()["BlobID"]);
+            Assert.Equal(blobId, Pause(blobId).Succeeded()["BlobID"]);
             Assert.Equal(BinaryConstants.DOWNLOAD_PAUSED, BlobState(blobId));
 
             var resumed = new Outcome();
             BinaryDataFFI.ResumeDownload(blobId, resumed.Success, resumed.Error);
             Assert.Equal(data, File.ReadAllBytes((string)resumed.Succeeded()["FilePath"]));
+        }
+
+        [Fact]
+        public void PausingFreesASlotForAWaitingDownloadAndCancellingAPausedOneRemovesItsFile()
+        {
+            Serve(1, 500_000);
+            Serve(2, 500_000);
+            byte[] waiting = Serve(3, 2000);
+            string first = Create(1, server.Url, 1000), second = Create(2, server.Url, 1000), third = Create(3, server.Url);
+            Start(first);
+            Start(second);
+            Outcome done = Start(third);
+            string firstPath = Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, first);
+            Wait.Until(() => File.Exists(firstPath));
+            Pause(first).Succeeded();
+            Pause(second).Succeeded();
+            Assert.Equal(waiting, File.ReadAllBytes((string)done.Succeeded()["FilePath"]));
+
+            Assert.Empty(Cancel(first).Succeeded());
+            Assert.False(File.Exists(firstPath));
+            Assert.Equal("NULL", Sql("SELECT blobref_image FROM photos WHERE id = 1"));
+        }
+
+        [Fact]
+        public void AStartFromACompletionCallbackLeavesTheWaitingDownloadItsTurn()
+        {
+            Serve(1, 50_000);
+            Serve(2, 500_000);
+            byte[] waiting = Serve(3, 2000), fromCallback = Serve(4, 2000);
+            string[] blobIds = Enumerable.Range(1, 4).Select(id => Create(id, server.Url, 1000)).ToArray();
+            Outcome fourth = null;
+            Start(blobIds[1]);
+            BinaryDataFFI.StartDownload(blobIds[0], new Then(() => fourth = Start(blobIds[3])), null);
+            Outcome third = Start(blobIds[2]);
+
+            Assert.Equal(waiting, File.ReadAllBytes((string)third.Succeeded()["FilePath"]));
+            Wait.Until(() => fourth != null);
+            Assert.Equal(fromCallback, File.ReadAllBytes((string)fourth.Succeeded()["FilePath"]));
         }
 
         [Fact]
@@ -78,11 +165,14 @@ namespace Tests
             string blobId = Create(1, server.Url, 1000);
             Start(blobId);
 
-            var cancelled = new Outcome();
-            BinaryDataFFI.CancelDownload(blobId, cancelled.Success, cancelled.Error);
-            Assert.Empty(cancelled.Succeeded());
+            Assert.Empty(Cancel(blobId).Succeeded());
             Assert.False(File.Exists(Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, blobId)));
             Assert.Equal("NULL", Sql("SELECT blobref_image FROM photos WHERE id = 1"));
+            Assert.Equal(0L, Sql("SELECT COUNT(*) FROM konysyncBLOBSTOREMANAGER"));
+            Assert.Equal(BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, Start(blobId).Failed()["errorCode"]);
+
+            // A download that was created and never started is cancelled at once.
+            Assert.Empty(Cancel(Create(1, server.Url)).Succeeded());
             Assert.Equal(0L, Sql("SELECT COUNT(*) FROM konysyncBLOBSTOREMANAGER"));
         }
 
@@ -123,6 +213,20 @@ namespace Tests
 
             byte[] data = Serve(1, 2500, addRecord: false);
             Assert.Equal(data, File.ReadAllBytes((string)Start(blobId).Succeeded()["FilePath"]));
+        }
+
+        [Fact]
+        public void AJsonBodyFailsTheDownloadOnlyWhenItIsAnError()
+        {
+            Sql("INSERT INTO photos (id, name) VALUES (1, 'photo'), (2, 'photo')");
+            using (Answer(out string errorUrl, "application/json; charset=utf-8", "{\"d\":{\"error\":true,\"mfcode\":\"E1\",\"msg\":\"failed\"}}"))
+            {
+                Assert.Equal(BinaryErrorConstants.CODE_BINARY_DOWNLOAD_FAILED, Start(Create(1, errorUrl)).Failed()["errorCode"]);
+            }
+            using (Answer(out string fileUrl, "application/json", "{\"a\":1}"))
+            {
+                Assert.Equal("{\"a\":1}", File.ReadAllText((string)Start(Create(2, fileUrl)).Succeeded()["FilePath"]));
+            }
         }
 
         [Fact]

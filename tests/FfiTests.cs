@@ -20,6 +20,11 @@ namespace Tests
             var missing = new Outcome();
             BinaryDataFFI.CreateTask(Database, "photos", "image", Keys(2), Table(), missing.Success, missing.Error);
             Assert.Equal(BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, missing.Failed()["errorCode"]);
+
+            Sql("UPDATE konysyncBLOBSTOREMANAGER SET state = " + BinaryConstants.FILE_AVAILABLE);
+            var available = new Outcome();
+            BinaryDataFFI.CreateTask(Database, "photos", "image", Keys(1), Table(), available.Success, available.Error);
+            Assert.Equal(BinaryErrorConstants.CODE_INVALID_STATE_FOR_DOWNLOAD_TASK_CREATION, available.Failed()["errorCode"]);
         }
 
         [Fact]
@@ -48,11 +53,11 @@ namespace Tests
 
             var missing = new Outcome();
             BinaryDataFFI.DeleteBinaryObject(Database, "photos", "image", Keys(2), Table(), missing.Success, missing.Error);
-            Assert.Equal(BinaryErrorConstants.CODE_SQLITE_EXECUTE_FAILED, missing.Failed()["errorCode"]);
+            Assert.Equal(BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, missing.Failed()["errorCode"]);
         }
 
         [Fact]
-        public void StartDownloadAfterClearingTheStateReportsTheTaskNotCreated()
+        public void StartDownloadReportsATaskNotCreatedAndABinaryTooLarge()
         {
             Sql("INSERT INTO photos (id, name) VALUES (1, 'first')");
             string blobId = Create(1);
@@ -61,6 +66,12 @@ namespace Tests
             var started = new Outcome();
             BinaryDataFFI.StartDownload(blobId, started.Success, started.Error);
             Assert.Equal(BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, started.Failed()["errorCode"]);
+
+            Create(1);
+            Sql("UPDATE konysyncBLOBSTOREMANAGER SET size = 3000000000");
+            var tooLarge = new Outcome();
+            BinaryDataFFI.StartDownload(blobId, tooLarge.Success, tooLarge.Error);
+            Assert.Equal(BinaryErrorConstants.CODE_GENERIC_BINARY_EXCEPTION, tooLarge.Failed()["errorCode"]);
         }
     }
 }

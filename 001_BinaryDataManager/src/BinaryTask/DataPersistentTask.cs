@@ -36,10 +36,8 @@ namespace BinaryDataManager.BinaryTask
 
         public override void Execute()
         {
-            // The writer loop starts inside unpackInputContext, before fileHandler is assigned on
-            // the next line, so the first chunk can race with FileHandler creation.
+            // The writer loop starts inside unpackInputContext, once fileHandler is assigned there.
             unpackInputContext();
-            fileHandler = new FileHandler(filePath);
         }
 
         void unpackInputContext()
@@ -50,6 +48,7 @@ namespace BinaryDataManager.BinaryTask
             var context = new System.Collections.Generic.Dictionary<string,object>(InputContext);
             blobId = (string)context[BinaryConstants.BLOB_ID];
             filePath = (string)context[BinaryConstants.FILE_PATH];
+            fileHandler = new FileHandler(filePath);
             // The returned Task is not awaited, so Execute returns while the writer loop keeps
             // running in the background.
             DataPersister();

@@ -149,9 +149,9 @@ namespace BinaryDataManager.BinaryTask
             {
                 foreach (string key in pkTable.Keys)
                 {
-                    // Keys and values are appended without URL encoding, in the dictionary's
-                    // enumeration order.
-                    url = string.Format("{0}&{1}={2}", url, key, pkTable[key]);
+                    // Keys and values are appended URL-encoded, in the dictionary's enumeration
+                    // order.
+                    url = string.Format("{0}&{1}={2}", url, Uri.EscapeDataString(key), Uri.EscapeDataString(pkTable[key]));
                 }
             }
             if (clientID != null)
@@ -276,16 +276,15 @@ namespace BinaryDataManager.BinaryTask
             {
                 case 200:
                     string contentType = httpClient.getResponseHeader("content-type");
-                    // Error Handling with StatusCode = 200
+                    // Error Handling with StatusCode = 200: a JSON body (with or without a charset)
+                    // that reads as an error fails the download; any other body is the file.
+                    BinaryDataException be = null;
                     if (contentType != null 
-                          && contentType.Equals("application/json", StringComparison.CurrentCultureIgnoreCase))
+                          && contentType.StartsWith("application/json", StringComparison.CurrentCultureIgnoreCase)
+                          && (be = isErrorResponse(Encoding.UTF8.GetString(content))) != null)
                     {
-                        BinaryDataException be = isErrorResponse(Encoding.UTF8.GetString(content));
-                        if (be != null)
-                        {
-                            BinaryLogger.getSharedInstance.LogError("[NetworkTask - onHttpResponse] -> Exception raised" + be);
-                            RaiseError(be);
-                        }
+                        BinaryLogger.getSharedInstance.LogError("[NetworkTask - onHttpResponse] -> Exception raised" + be);
+                        RaiseError(be);
                     }
                     else
                     {
@@ -296,7 +295,7 @@ namespace BinaryDataManager.BinaryTask
                             if (content.Length == 0
                            && totalBytesDownloaded == 0)
                             {
-                                BinaryDataException be = new BinaryDataException(BinaryErrorConstants.CODE_EMPTY_BODY_RECEIVED,
+                                be = new BinaryDataException(BinaryErrorConstants.CODE_EMPTY_BODY_RECEIVED,
                                     string.Format("{0} with status code {1}", BinaryErrorConstants.MSG_EMPTY_BODY_RECEIVED, statusCode), blobId);
                                 RaiseError(be);
                                 return;
@@ -323,6 +322,12 @@ namespace BinaryDataManager.BinaryTask
                         && !isAsteriskReceived)
                     {
                         populateFileSizeFromHttpResponse(headers);
+                        // Without a Content-Range the task has errored, and nothing more is done.
+                        if (State == TaskState.Errored)
+                        {
+                            httpClient.Dispose();
+                            break;
+                        }
                     }
                     BinaryLogger.getSharedInstance.LogDebug("[NetworkTask - onHttpResponse] Size of the chunk data downloaded... " + content.Length);
                     // The chunk carries its absolute byte span, computed before
@@ -350,9 +355,11 @@ namespace BinaryDataManager.BinaryTask
                         downloadChunk();
                         return;
                     }
-                    // With a known size, the loop stops once the downloaded count reaches it; a
-                    // short chunk just starts the next range at the new offset.
+                    // With a known size, the loop stops once the downloaded count reaches it or the
+                    // server returns an empty chunk; a short chunk just starts the next range at the
+                    // new offset.
                     if (isAsteriskReceived == false
+                            && content.Length != 0
                             && totalBytesDownloaded < totalFileSize)
                     {
                         BinaryLogger.getSharedInstance.LogInfo("[NetworkTask - onHttpResponse] File not completely downloaded..Calling download Chunk");
@@ -362,6 +369,7 @@ namespace BinaryDataManager.BinaryTask
                     BinaryLogger.getSharedInstance.LogInfo("[NetworkTask - onHttpResponse] File Download Complete..");
                     // set state to completed to receive call from state machine                        
                     State = TaskState.Ended;
+                    httpClient.Dispose();
                     break;
                 // Status 0 means no HTTP response was received, so the reason phrase is the only
                 // detail reported.
@@ -372,6 +380,7 @@ namespace BinaryDataManager.BinaryTask
                     BinaryDataException be1 = new BinaryDataException(BinaryErrorConstants.CODE_FAILED_TO_CONNECT_TO_SERVER,
                         string.Format("{0} {1}", BinaryErrorConstants.MSG_FAILED_TO_CONNECT_TO_SERVER, msg), blobId);
                     RaiseError(be1);
+                    httpClient.Dispose();
                     break;
                 default:
                     // raise error 
@@ -379,6 +388,7 @@ namespace BinaryDataManager.BinaryTask
                     BinaryDataException be2 = new BinaryDataException(BinaryErrorConstants.CODE_HTTP_REQUEST_FAILED,
                         string.Format("{0} with status code {1}", BinaryErrorConstants.MSG_HTTP_REQUEST_FAILED, statusCode), blobId);
                     RaiseError(be2);
+                    httpClient.Dispose();
                     break;
             }
         }

@@ -2,6 +2,7 @@ using BinaryDataManager.BinaryTask;
 using BinaryDataManager.Constants;
 using BinaryDataManager.Exception;
 using BinaryDataManager.Misc;
+using BinaryDataManager.Util;
 using CollectionUtility;
 using System;
 using System.Collections.Concurrent;
@@ -72,6 +73,7 @@ namespace BinaryDataManager.Manager
         /// Only in-progress tasks are stopped. Scheduled tasks are just dropped, and the handler
         /// maps are left as they are.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void clearBinaryDataManagerState()
         {
             clearTasksMap();
@@ -98,14 +100,14 @@ namespace BinaryDataManager.Manager
         {
             BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager clearInProgressQueue] cancelling all inProgressQueue tasks");
 
-            foreach (var inProgressTask in inProgressQueue)
+            foreach (var inProgressTask in inProgressQueue.ToList())
             {
                 // Unsubscribing before Stop means no Cancelled event from this task reaches
                 // TaskEventReceived. Clearing state therefore never runs handleStopEvent or a
                 // cancel callback for these tasks.
                 inProgressTask.UnsubscribeForTaskUpdates(this);
 
-                inProgressTask.Stop();
+                runUnlocked(inProgressTask.Stop);
 
             }
             if (inProgressQueue != null)
@@ -137,6 +139,7 @@ namespace BinaryDataManager.Manager
             }).Start();
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void runcreateTask(string dbname, string tableName, string binaryColumnName, Dictionary<string, string> pkTable,
              Dictionary<string, object> downloadConfig, BinaryDataHandler.onCreateTask handler)
         {
@@ -152,7 +155,7 @@ namespace BinaryDataManager.Manager
                 DownloadTask task = null;
                 // An existing task for the same blob is reused and gets a new input context,
                 // unless it is running. Any other state, including a finished one, is reconfigured
-                // in place.
+                // in place and set back to NotStarted, so that it can be started again.
                 if (tasks.ContainsKey(blobId))
                 {
                     BinaryLogger.getSharedInstance.LogDebug("Task for blobId " + blobId + " already exists..");
@@ -164,6 +167,7 @@ namespace BinaryDataManager.Manager
                             BinaryErrorConstants.MSG_TASK_ALREADY_STARTED_EXCEPTION, blobId);
 
                     }
+                    task.scheduleTaskToStart();
                 }
                 else
                 {
@@ -231,6 +235,7 @@ namespace BinaryDataManager.Manager
 
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void deleteBinaryObject(string databaseName, string tableName, string binaryColumnName, Dictionary<string, string> primaryKeyTable,
             Dictionary<string, object> options, BinaryDataHandler.onBinaryDeleteComplete binaryDeleteCompleteHandler)
         {
@@ -294,22 +299,32 @@ namespace BinaryDataManager.Manager
         {
             Dictionary<string, string> downloadMetadata = DownloadTaskUtil.getMetadataForBinaryDownload(dbname, blobId);
 
-            // Bytes already downloaded are put in the context so that a resume carries on from
-            // that offset. For example, 4096 of 10000 bytes means the task starts with 4096
-            // recorded.
-            int totalBytesDownloaded = Convert.ToInt32(downloadMetadata[BinaryConstants.TOTAL_BYTES_DOWNLOADED]);
-            DictionaryUtil.AddOrUpdateDictionary(inputContext, BinaryConstants.TOTAL_BYTES_DOWNLOADED, totalBytesDownloaded);
-            BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager setMetadataForDownload] totalBytesDownloaded so far " + totalBytesDownloaded);
-            // The metadata values are strings converted with Convert.ToInt32. For example,
-            // "1048576" becomes 1048576, and a value above int.MaxValue throws OverflowException.
-            int fileSize = Convert.ToInt32(downloadMetadata["fileSize"]);
-            // A size of 0 or less means the size is not known yet, so TOTAL_FILE_SIZE is left
-            // unset and any earlier value stays in the context.
-            if (fileSize > 0)
+            try
             {
-                DictionaryUtil.AddOrUpdateDictionary(inputContext, BinaryConstants.TOTAL_FILE_SIZE, fileSize);
-                BinaryLogger.getSharedInstance.LogInfo("[BinaryDataManager setMetadataForDownload] totalFileSize is " + fileSize);
+                // Bytes already downloaded are put in the context so that a resume carries on from
+                // that offset. For example, 4096 of 10000 bytes means the task starts with 4096
+                // recorded.
+                int totalBytesDownloaded = Convert.ToInt32(downloadMetadata[BinaryConstants.TOTAL_BYTES_DOWNLOADED]);
+                DictionaryUtil.AddOrUpdateDictionary(inputContext, BinaryConstants.TOTAL_BYTES_DOWNLOADED, totalBytesDownloaded);
+                BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager setMetadataForDownload] totalBytesDownloaded so far " + totalBytesDownloaded);
+                // The metadata values are strings converted with Convert.ToInt32. For example,
+                // "1048576" becomes 1048576, and a value above int.MaxValue throws OverflowException.
+                int fileSize = Convert.ToInt32(downloadMetadata["fileSize"]);
+                // A size of 0 or less means the size is not known yet, so TOTAL_FILE_SIZE is left
+                // unset and any earlier value stays in the context.
+                if (fileSize > 0)
+                {
+                    DictionaryUtil.AddOrUpdateDictionary(inputContext, BinaryConstants.TOTAL_FILE_SIZE, fileSize);
+                    BinaryLogger.getSharedInstance.LogInfo("[BinaryDataManager setMetadataForDownload] totalFileSize is " + fileSize);
 
+                }
+            }
+            catch (OverflowException e)
+            {
+                // Sizes and offsets are ints, so a binary of 2 GB or more fails here, through the
+                // caller's handler.
+                throw new BinaryDataException(BinaryErrorConstants.CODE_GENERIC_BINARY_EXCEPTION,
+                    BinaryErrorConstants.MSG_BINARY_GENERIC_EXCEPTION + ": " + e.Message, e, blobId);
             }
 
         }
@@ -325,6 +340,7 @@ namespace BinaryDataManager.Manager
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void startDownload(string blobId, BinaryDataHandler.onDownloadComplete downloadCompleteHandler)
         {
             try
@@ -371,6 +387,7 @@ namespace BinaryDataManager.Manager
 
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void resumeDownload(string blobId, BinaryDataHandler.onDownloadComplete downloadCompleteHandler)
         {
             try
@@ -452,6 +469,7 @@ namespace BinaryDataManager.Manager
             return task.State == TaskState.NotStarted || task.State == TaskState.Paused || task.State == TaskState.Errored;
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void pauseDownload(string blobId, BinaryDataHandler.onDownloadPaused pauseDownloadHandler)
         {
             try
@@ -487,10 +505,11 @@ namespace BinaryDataManager.Manager
                     // The pause handler must be stored before Pause is called. handlePauseEvent
                     // reads it with the indexer, which throws if the entry is missing.
                     DictionaryUtil.AddOrUpdateDictionary(downloadPauseHandlers, blobId, pauseDownloadHandler);
-                    task.Pause();
+                    runUnlocked(task.Pause);
                     // The task is taken out of the in-progress queue straight away, so the slot is
-                    // free before the Paused event arrives.
+                    // free before the Paused event arrives and the next scheduled task takes it.
                     inProgressQueue.Remove(task);
+                    startNextDownloadTask();
                 }
                 else
                 {
@@ -511,6 +530,7 @@ namespace BinaryDataManager.Manager
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void stopDownload(string blobId, BinaryDataHandler.onDownloadCancelled donwloadCancelHandler)
         {
 
@@ -529,20 +549,23 @@ namespace BinaryDataManager.Manager
                 // The cancel handler is registered before Stop is called, so handleStopEvent can
                 // find it when the Cancelled event arrives.
                 DictionaryUtil.AddOrUpdateDictionary(downloadCancelHandlers, blobId, donwloadCancelHandler);
-                if (task.State == TaskState.NotStarted)
+                if (task.State == TaskState.NotStarted || task.State == TaskState.Paused || task.State == TaskState.Errored)
                 {
-                    // A task still in the NotStarted state has never started, so no Cancelled event
-                    // will come. It is simply unscheduled and unsubscribed, and its stored cancel
-                    // handler is never called here.
+                    // A task that is not running sends no Cancelled event. It is unscheduled and
+                    // unsubscribed, its partial file is removed, and handleStopEvent finishes the
+                    // job here.
                     scheduledQueue.Remove(task);
                     task.UnsubscribeForTaskUpdates(this);
+                    new FileHandler(task.getInputContext()[BinaryConstants.FILE_PATH].ToString()).DeleteFile();
+                    handleStopEvent(task);
                 }
                 else if (task.State == TaskState.Started)
                 {
                     // A task that is still running reports back through a Cancelled event, and
                     // handleStopEvent finishes the job there.
-                    task.Stop();
+                    runUnlocked(task.Stop);
                     inProgressQueue.Remove(task);
+                    startNextDownloadTask();
                 }
             }
             catch (BinaryDataException bde)
@@ -587,16 +610,33 @@ namespace BinaryDataManager.Manager
 
                 BinaryLogger.getSharedInstance.LogInfo("InProgress queue has empty slots.. triggering download..");
 
-                // The scheduled queue is filled with AddFirst, so its last node is the oldest
-                // entry. Removing the last node gives first-in, first-out order, and
-                // startNextDownloadTask passes in exactly that last node.
-                scheduledQueue.RemoveLast();
+                // The task given is the one taken off the queue: startNextDownloadTask passes in
+                // the last node, the oldest entry, and a start passes in its own task.
+                scheduledQueue.Remove(task);
                 inProgressQueue.AddFirst(task);
-                task.Start();
+                runUnlocked(task.Start);
             }
         }
 
-        // Downloads report from their own threads, so one event is handled at a time.
+        /// <summary>
+        /// Calls into a download with the manager's lock let go. The download reports back through
+        /// TaskEventReceived from threads that hold its own lock, so holding ours while it starts,
+        /// pauses or stops could deadlock.
+        /// </summary>
+        private void runUnlocked(Action call)
+        {
+            System.Threading.Monitor.Exit(this);
+            try
+            {
+                call();
+            }
+            finally
+            {
+                System.Threading.Monitor.Enter(this);
+            }
+        }
+
+        // Downloads report from their own threads, so one event or call is handled at a time.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void TaskEventReceived(TaskEvent Event)
         {
@@ -669,6 +709,9 @@ namespace BinaryDataManager.Manager
             string binaryColumnName = dummy.ToString();
             task.getInputContext().TryGetValue(BinaryConstants.BLOB_ID, out dummy);
             string blobId = dummy.ToString();
+            // A stopped task leaves the map, as a deleted one does: a later start for this blob
+            // needs createTask again.
+            tasks.Remove(blobId);
             BinaryDataHandler.onDownloadCancelled cancelHandler = null;
             // The handler is removed before the metadata is cleared, so the cancel callback fires
             // at most once per stop.

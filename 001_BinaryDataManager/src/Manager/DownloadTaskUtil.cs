@@ -181,9 +181,8 @@ namespace BinaryDataManager.Manager
             }
             else
             {
-                // When no blob row matches, binaryMeta is empty and indexing it for the state
-                // throws KeyNotFoundException instead of the exception built here.
-                throw new BinaryDataException(BinaryErrorConstants.CODE_INVALID_STATE_FOR_BINARY_OPERATION, $"{BinaryErrorConstants.MSG_INVALID_STATE_FOR_BINARY_OPERATION} {binaryMeta["state"]}", blobRef.ToString());
+                // When no blob row matches, binaryMeta is empty and the message names no state.
+                throw new BinaryDataException(BinaryErrorConstants.CODE_INVALID_STATE_FOR_BINARY_OPERATION, $"{BinaryErrorConstants.MSG_INVALID_STATE_FOR_BINARY_OPERATION} {binaryMeta.GetValueOrDefault("state")}", blobRef.ToString());
             }
             return filePath;
         }
@@ -255,7 +254,7 @@ namespace BinaryDataManager.Manager
                 }
                 return blobId;
             }
-            catch (System.Exception e)
+            catch (System.Exception e) when (!(e is BinaryDataException))
             {
                 BinaryLogger.getSharedInstance.LogError("[DownloadTaskUtil checkAndCreateDownloadTask] SQLiteException thrown " + e);
                 throw new BinaryDataException(BinaryErrorConstants.CODE_SQLITE_EXECUTE_FAILED, BinaryErrorConstants.MSG_SQLITE_EXECUTE_FAILED,e,null);
@@ -437,7 +436,7 @@ namespace BinaryDataManager.Manager
 
                 }
             }
-            catch (BinaryDataException e)
+            catch (System.Exception e) when (!(e is BinaryDataException))
             {
                 throw new BinaryDataException(BinaryErrorConstants.CODE_SQLITE_EXECUTE_FAILED,BinaryErrorConstants.MSG_SQLITE_EXECUTE_FAILED, e,blobRef.ToString());
             }

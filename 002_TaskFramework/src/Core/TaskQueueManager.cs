@@ -106,6 +106,9 @@ namespace TaskFramework.Core
         /// <param name="task">Task to be marked for cancellation</param>
         internal void MarkScheduledTaskForCancellation(KSTask task)
         {
+            // The cancel dictionary's lock is taken first, then the scheduled queue's, the same
+            // order as in UnmarkTaskForCancellation.
+            lock (this.markedForCancelDictionary)
             lock (this.scheduledQueue)
             {
                 // Only tasks still waiting can be marked; a task already in progress is left

@@ -190,10 +190,9 @@ namespace BinaryDataManager.BinaryTask
                         queue.Add(getEmptyChunk());
                             break;
                         case TaskFramework.Constants.TaskState.Errored:
-                            var netWorkErrorContext = new System.Collections.Generic.Dictionary<string,object>(taskEvent.ErrorContext);
                             // Copies the network error so this task's own error context carries
                             // the failure, before the end marker lets the writer end this task.
-                            errorContext = netWorkErrorContext;
+                            errorContext = new System.Collections.Generic.Dictionary<string,object>(taskEvent.ErrorContext);
                         queue.Add(getEmptyChunk());
                             break;
                         default:

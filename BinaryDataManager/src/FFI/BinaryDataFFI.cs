@@ -39,7 +39,6 @@ namespace BinaryDataManager.FFI
             // The instance is fetched again on each call instead of relying on the copy taken in
             // the static constructor.
             binaryDataManager = BinaryDataManager.Manager.BinaryDataManager.getInstance();
-            ConvertLuatableToDictionary(pkTableObject as LuaTable);
             binaryDataManager.getBinaryDataFilePath(databaseName, tableName, binaryColumnName,
                 ConvertLuatableToDictionary(pkTableObject as LuaTable),
                 delegate (bool success, string filePath, Dictionary<string, object> error)

@@ -179,12 +179,10 @@ namespace BinaryDataManager.Manager
                 // the added keys afterwards.
                 setDownloadConfig(downloadConfig, dbname, tableName, binaryColumnName, pkTable, blobId);
 
-                var initialContext = new Dictionary<string, object>();
                 // The context is a fresh copy of downloadConfig taken after setDownloadConfig has
                 // written the blob id, database, table, column, keys and file path. Later changes
                 // to the caller's dictionary do not reach the task.
-                Dictionary<string, object> taskInputContext = initialContext.Concat(downloadConfig).ToDictionary(x => x.Key, x => x.Value);
-                task.InputContext = taskInputContext;
+                task.InputContext = new Dictionary<string, object>(downloadConfig);
 
                 DictionaryUtil.AddOrUpdateDictionary(tasks, blobId, task);
 
@@ -651,7 +649,7 @@ namespace BinaryDataManager.Manager
                 moveTaskToFinishedQueue(task);
                 // Any end state other than Ended, which means Errored, is
                 // saved as a failed download.
-                bool isTaskSuccessful = Event.CurrentTaskState == TaskState.Ended ? true : false;
+                bool isTaskSuccessful = Event.CurrentTaskState == TaskState.Ended;
                 postProcess(task, isTaskSuccessful);
                 startNextDownloadTask();
             }
@@ -720,7 +718,7 @@ namespace BinaryDataManager.Manager
             try
             {
                 // Stopping discards the partial download state, unlike a pause, which keeps it.
-                DownloadTaskUtil.clearBinaryMetadata(dbname.ToString(), tableName, binaryColumnName, blobId);
+                DownloadTaskUtil.clearBinaryMetadata(dbname, tableName, binaryColumnName, blobId);
             }
             catch (BinaryDataException bde)
             {

@@ -52,7 +52,7 @@ namespace BinaryDataManager.Manager
             Dictionary<string, string> binaryMeta = new Dictionary<string, string>();
             // A null column list selects every column, which is needed because localPath, size and
             // state are all read below.
-            var statement = SQLiteUtil.ExecuteSelect(sqlite, "konysyncBLOBSTOREMANAGER", (List<string>)null , whereClause);
+            var statement = SQLiteUtil.ExecuteSelect(sqlite, "konysyncBLOBSTOREMANAGER", null , whereClause);
             // When no row matches, the returned dictionary is empty rather than null, so callers
             // must check for keys before indexing.
             if (statement.DataCount != 0)
@@ -62,7 +62,7 @@ namespace BinaryDataManager.Manager
                 binaryMeta.Add("state", statement["state"]?.ToString());
                 // The path is doubled-escaped and then un-escaped again before use, so the
                 // FileHandler always gets the stored path with single backslashes.
-                string filePath = binaryMeta["filePath"]?.ToString().Replace("\\","\\\\");
+                string filePath = binaryMeta["filePath"]?.Replace("\\","\\\\");
                 // An attachment already marked for deletion reports zero downloaded bytes instead
                 // of asking the file system, since its local file may already be gone.
                 if (Convert.ToInt32(binaryMeta["state"]) == BinaryConstants.DELETE_ACCEPTED)
@@ -410,7 +410,7 @@ namespace BinaryDataManager.Manager
                     whereClause.Add("id", blobRef.ToString());
                     Dictionary<string, string> updateFields = new Dictionary<string, string>();
                     Dictionary<string, string> binaryMetadata = getBinaryMetadata(sqlite, whereClause);
-                    string filePath = (string)binaryMetadata["filePath"];
+                    string filePath = binaryMetadata["filePath"];
                     // The local file is removed before the state changes, so if the delete fails
                     // the row keeps its earlier state.
                     if (deleteFile)

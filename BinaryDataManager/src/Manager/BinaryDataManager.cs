@@ -211,7 +211,7 @@ namespace BinaryDataManager.Manager
         }
 
 
-        public void getBinaryDataFilePath(string databaseName, string tableName, string binaryColumnName, Dictionary<string, string> primaryKeyTable, BinaryDataHandler.onFilePathReceived filePathRecievedHandler)
+        public void getBinaryDataFilePath(string databaseName, string tableName, string binaryColumnName, Dictionary<string, string> primaryKeyTable, BinaryDataHandler.onFilePathReceived filePathReceivedHandler)
         {
             try
             {
@@ -221,14 +221,14 @@ namespace BinaryDataManager.Manager
 
                 BinaryLogger.getSharedInstance.LogDebug("[BinaryDataManager getBinaryDataFilePath] filePath from DownloadTaskUtil is " + filePath);
 
-                filePathRecievedHandler(true, filePath, null);
+                filePathReceivedHandler(true, filePath, null);
             }
             catch (BinaryDataException bde)
             {
                 BinaryLogger.getSharedInstance.LogError("[BinaryDataManager getBinaryDataFilePath] caught exception  " + bde);
                 Dictionary<string, object> errorContext = getErrorContextFromException(bde);
                 BinaryLogger.getSharedInstance.LogError("[BinaryDataManager getBinaryDataFilePath] errorContext received " + errorContext);
-                filePathRecievedHandler(false, null, errorContext);
+                filePathReceivedHandler(false, null, errorContext);
             }
 
         }
@@ -529,7 +529,7 @@ namespace BinaryDataManager.Manager
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        public void stopDownload(string blobId, BinaryDataHandler.onDownloadCancelled donwloadCancelHandler)
+        public void stopDownload(string blobId, BinaryDataHandler.onDownloadCancelled downloadCancelHandler)
         {
 
             DownloadTask task = null;
@@ -546,7 +546,7 @@ namespace BinaryDataManager.Manager
 
                 // The cancel handler is registered before Stop is called, so handleStopEvent can
                 // find it when the Cancelled event arrives.
-                DictionaryUtil.AddOrUpdateDictionary(downloadCancelHandlers, blobId, donwloadCancelHandler);
+                DictionaryUtil.AddOrUpdateDictionary(downloadCancelHandlers, blobId, downloadCancelHandler);
                 if (task.State == TaskState.NotStarted || task.State == TaskState.Paused || task.State == TaskState.Errored)
                 {
                     // A task that is not running sends no Cancelled event. It is unscheduled and
@@ -569,9 +569,9 @@ namespace BinaryDataManager.Manager
             catch (BinaryDataException bde)
             {
                 Dictionary<string, object> errorContext = getErrorContextFromException(bde);
-                if (donwloadCancelHandler != null)
+                if (downloadCancelHandler != null)
                 {
-                    donwloadCancelHandler(blobId, false, errorContext);
+                    downloadCancelHandler(blobId, false, errorContext);
                 }
                 // On failure the handler has already been told, so the stored entry is dropped to
                 // keep a later Cancelled event from calling it a second time.
@@ -636,37 +636,37 @@ namespace BinaryDataManager.Manager
 
         // Downloads report from their own threads, so one event or call is handled at a time.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        public void TaskEventReceived(TaskEvent Event)
+        public void TaskEventReceived(TaskEvent taskEvent)
         {
 
-            DownloadTask task = (DownloadTask)Event.EventSourceTask;
+            DownloadTask task = (DownloadTask)taskEvent.EventSourceTask;
             // The order matters here. The task leaves the in-progress queue first, then its result
             // is recorded, and only then is the next scheduled task tried, so the freed slot is
             // counted.
-            if (isTaskCompleted(Event))
+            if (isTaskCompleted(taskEvent))
             {
-                BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager taskEventReceived] End state received from task.." + task + " state " + Event.CurrentTaskState);
+                BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager taskEventReceived] End state received from task.." + task + " state " + taskEvent.CurrentTaskState);
                 moveTaskToFinishedQueue(task);
                 // Any end state other than Ended, which means Errored, is
                 // saved as a failed download.
-                bool isTaskSuccessful = Event.CurrentTaskState == TaskState.Ended;
+                bool isTaskSuccessful = taskEvent.CurrentTaskState == TaskState.Ended;
                 postProcess(task, isTaskSuccessful);
                 startNextDownloadTask();
             }
-            else if (Event.CurrentTaskState == TaskState.Paused)
+            else if (taskEvent.CurrentTaskState == TaskState.Paused)
             {
                 handlePauseEvent(task);
             }
-            else if (Event.CurrentTaskState == TaskState.Cancelled)
+            else if (taskEvent.CurrentTaskState == TaskState.Cancelled)
             {
                 handleStopEvent(task);
             }
         }
 
-        private bool isTaskCompleted(TaskEvent Event)
+        private bool isTaskCompleted(TaskEvent taskEvent)
         {
-            return Event.CurrentTaskState == TaskState.Ended ||
-                    Event.CurrentTaskState == TaskState.Errored;
+            return taskEvent.CurrentTaskState == TaskState.Ended ||
+                    taskEvent.CurrentTaskState == TaskState.Errored;
         }
 
         private void startNextDownloadTask()
@@ -696,17 +696,17 @@ namespace BinaryDataManager.Manager
 
         private void handleStopEvent(DownloadTask task)
         {
-            object dummy;
+            object value;
             // Each lookup reuses the same out variable. If a key were missing, TryGetValue sets it
             // to null and the ToString call after it throws.
-            task.getInputContext().TryGetValue(BinaryConstants.SOURCE_DB, out dummy);
-            string dbname = dummy.ToString();
-            task.getInputContext().TryGetValue(BinaryConstants.TABLE_NAME, out dummy);
-            string tableName = dummy.ToString();
-            task.getInputContext().TryGetValue(BinaryConstants.BINARY_COLUMN, out dummy);
-            string binaryColumnName = dummy.ToString();
-            task.getInputContext().TryGetValue(BinaryConstants.BLOB_ID, out dummy);
-            string blobId = dummy.ToString();
+            task.getInputContext().TryGetValue(BinaryConstants.SOURCE_DB, out value);
+            string dbname = value.ToString();
+            task.getInputContext().TryGetValue(BinaryConstants.TABLE_NAME, out value);
+            string tableName = value.ToString();
+            task.getInputContext().TryGetValue(BinaryConstants.BINARY_COLUMN, out value);
+            string binaryColumnName = value.ToString();
+            task.getInputContext().TryGetValue(BinaryConstants.BLOB_ID, out value);
+            string blobId = value.ToString();
             // A stopped task leaves the map, as a deleted one does: a later start for this blob
             // needs createTask again.
             tasks.Remove(blobId);
@@ -798,7 +798,7 @@ namespace BinaryDataManager.Manager
                 filePath = task.OutputContext[BinaryConstants.FILE_PATH].ToString();
             }
 
-            string databasse = task.InputContext[BinaryConstants.SOURCE_DB].ToString();
+            string database = task.InputContext[BinaryConstants.SOURCE_DB].ToString();
 
             // Size stays 0 when the task reported no total. The cast to int requires the stored
             // value to be a boxed int.
@@ -815,7 +815,7 @@ namespace BinaryDataManager.Manager
 
             // The returned count is the number of metadata rows changed, and 1 is the expected
             // case for one blob.
-            int noOfRowsUpdated = DownloadTaskUtil.updateBinaryMetadata(databasse, blobId, newValues);
+            int noOfRowsUpdated = DownloadTaskUtil.updateBinaryMetadata(database, blobId, newValues);
 
             if (noOfRowsUpdated == 1)
             {
@@ -837,8 +837,8 @@ namespace BinaryDataManager.Manager
 
             // The handlers are taken out of the maps before the metadata update. This way each
             // completion callback runs at most once, even when the update throws.
-            BinaryDataHandler.onDownloadComplete complete_handler = null;
-            downloadCompleteHandlers.TryGetValue(blobId, out complete_handler);
+            BinaryDataHandler.onDownloadComplete completeHandler = null;
+            downloadCompleteHandlers.TryGetValue(blobId, out completeHandler);
             downloadCompleteHandlers.Remove(blobId);
             // The task is removed again right after moveTaskToFinishedQueue added it. This keeps
             // the finished queue from holding on to completed tasks.
@@ -851,14 +851,14 @@ namespace BinaryDataManager.Manager
             catch (BinaryDataException bde)
             {
                 Dictionary<string, object> errorContext = getErrorContextFromException(bde);
-                if (complete_handler != null)
+                if (completeHandler != null)
                 {
-                    complete_handler(blobId, false, BinaryConstants.NULL_FILE_PATH, errorContext);
+                    completeHandler(blobId, false, BinaryConstants.NULL_FILE_PATH, errorContext);
                 }
                 return;
             }
 
-            if (complete_handler != null)
+            if (completeHandler != null)
             {
                 // The task's error context is expected to hold a List<Exception> under
                 // "ErrorContext". An empty list means success, and then the output context must
@@ -867,12 +867,12 @@ namespace BinaryDataManager.Manager
                 {
                     BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager postProcess] outputContext for download " + task.OutputContext);
                     string filePath = task.OutputContext[BinaryConstants.FILE_PATH].ToString();
-                    complete_handler(blobId, true, filePath, null);
+                    completeHandler(blobId, true, filePath, null);
                 }
                 else
                 {
                     Dictionary<string, object> errorContext = ProcessErrorContext(task.ErrorContext, blobId);
-                    complete_handler(blobId, false, null, errorContext);
+                    completeHandler(blobId, false, null, errorContext);
                 }
 
             }

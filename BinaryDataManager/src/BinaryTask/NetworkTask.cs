@@ -336,7 +336,7 @@ namespace BinaryDataManager.BinaryTask
                     DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext,
                             "DataChunk", dataChunk2);
                     DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext,
-                            "TotalFileSize", totalFileSize);
+                            BinaryConstants.TOTAL_FILE_SIZE, totalFileSize);
                     if (content.Length == 0)
                     {
                         DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext,

@@ -769,7 +769,7 @@ namespace BinaryDataManager.Manager
             {
                 // The same "ErrorContext" list convention as in postProcess applies here. The
                 // outcome is still reported only after the paused state has been saved.
-                if (((List<System.Exception>)task.ErrorContext["ErrorContext"]).Count == 0)
+                if (((List<System.Exception>)task.ErrorContext[TaskConstants.ErrorContext]).Count == 0)
                 {
                     Dictionary<string, object> outputContext = task.OutputContext.GetShallowCopy();
                     BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager handlePauseEvent] Output Context for blobId " + blobId + " is " + outputContext);
@@ -863,7 +863,7 @@ namespace BinaryDataManager.Manager
                 // The task's error context is expected to hold a List<Exception> under
                 // "ErrorContext". An empty list means success, and then the output context must
                 // contain FILE_PATH.
-                if (((List<System.Exception>)task.ErrorContext["ErrorContext"]).Count == 0)
+                if (((List<System.Exception>)task.ErrorContext[TaskConstants.ErrorContext]).Count == 0)
                 {
                     BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager postProcess] outputContext for download " + task.OutputContext);
                     string filePath = task.OutputContext[BinaryConstants.FILE_PATH].ToString();
@@ -884,9 +884,9 @@ namespace BinaryDataManager.Manager
             Dictionary<string, object> exceptionContext = new Dictionary<string, object>();
             try
             {
-                if (errorContext.ContainsKey("ErrorContext"))
+                if (errorContext.ContainsKey(TaskConstants.ErrorContext))
                 {
-                    List<System.Exception> exceptionList = (List<System.Exception>)errorContext["ErrorContext"];
+                    List<System.Exception> exceptionList = (List<System.Exception>)errorContext[TaskConstants.ErrorContext];
                     // The first exception is cast to BinaryDataException. Any other exception
                     // type, or an empty list, makes this throw, and the catch below then falls
                     // back to the generic error.

@@ -67,13 +67,13 @@ namespace BinaryDataManager.Manager
                 // of asking the file system, since its local file may already be gone.
                 if (Convert.ToInt32(binaryMeta["state"]) == BinaryConstants.DELETE_ACCEPTED)
                 {
-                    binaryMeta.Add("TotalBytesDownloaded", "0");
+                    binaryMeta.Add(BinaryConstants.TOTAL_BYTES_DOWNLOADED, "0");
                 }
                 else
                 {
                     FileHandler fileHandler = new FileHandler(filePath.Replace("\\\\","\\"));
                     long totalBytesDownloaded = fileHandler.getFileSize();
-                    binaryMeta.Add("TotalBytesDownloaded", totalBytesDownloaded.ToString());
+                    binaryMeta.Add(BinaryConstants.TOTAL_BYTES_DOWNLOADED, totalBytesDownloaded.ToString());
                 }
             }
             statement.Dispose();
